@@ -1,0 +1,13 @@
+using GraphHelper;
+using Microsoft.Azure.ActiveDirectory.GraphClient;
+
+namespace O365LicMgmt
+{
+    public class LicenseManagement
+    {
+
+        public void PrintSubscribedSkus()
+        {
+        }
+    }
+}
