@@ -8,6 +8,7 @@ namespace O365LicMgmt
 
         public void PrintSubscribedSkus()
         {
+            Program.PrintSubscribedSkus(ActiveDirectoryClientHelper.CreateActiveDirectoryClient());
         }
     }
 }

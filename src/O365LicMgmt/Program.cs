@@ -21,6 +21,8 @@ namespace O365LicMgmt
             GraphHelper.Constants.TenantName = ConfigurationManager.AppSettings.Get("tenant");
             GraphHelper.Constants.ClientId = ConfigurationManager.AppSettings.Get("clientId");
             GraphHelper.Constants.ClientSecret = ConfigurationManager.AppSettings.Get("clientSecret");
+            GraphHelper.Constants.AuthorityUrl = ConfigurationManager.AppSettings.Get("authorityUrl");
+            GraphHelper.Constants.ResourceUrl = ConfigurationManager.AppSettings.Get("resourceUrl");
 
 
             // Login to Azure AD and create Active Directory client.
@@ -232,7 +234,7 @@ namespace O365LicMgmt
         }
 
 
-        private static void PrintSubscribedSkus(ActiveDirectoryClient client)
+        internal static void PrintSubscribedSkus(ActiveDirectoryClient client)
         {
             IPagedCollection<ISubscribedSku> subscribedSkus = client.SubscribedSkus.ExecuteAsync().Result;
             foreach (ISubscribedSku subscribedSku in subscribedSkus.CurrentPage.ToList())
