@@ -97,16 +97,16 @@ namespace O365LicMgmt.Tests
         [Fact]
         public void SubscribedSkusArePrintedByMainAndByLicenseManagement()
         {
-            string main = Run(Secret);
-            Assert.Contains(" SkuPartNumber: ENTERPRISEPACK\n ConsumedUnits: 2\n", main);
-            Assert.Contains(" SkuPartNumber: EMS\n ConsumedUnits: 1\n CapabilityStatus: Enabled\n PrepaidUnits.Enabled: 10\n PrepaidUnits.Suspended: 0\n PrepaidUnits.Warning: 2\n"
-                + "  ServicePlan: c1ec4a95-1f05-45b3-a911-aa3fa01094f5 INTUNE_A\n", main);
-
             Constants.TenantName = "contoso.onmicrosoft.com";
             Constants.ClientId = "5c1a7f3e-2b4d-4e8a-9f61-0d3b8c2e7a14";
             Constants.ClientSecret = Secret;
             Constants.AuthorityUrl = Constants.ResourceUrl = "http://127.0.0.1:" + port;
-            Assert.StartsWith(Capture(() => new LicenseManagement().PrintSubscribedSkus()), main);
+            string listing = Capture(() => new LicenseManagement().PrintSubscribedSkus());
+
+            Assert.Contains(" SkuPartNumber: ENTERPRISEPACK\n ConsumedUnits: 2\n", listing);
+            Assert.Contains(" SkuPartNumber: EMS\n ConsumedUnits: 1\n CapabilityStatus: Enabled\n PrepaidUnits.Enabled: 10\n PrepaidUnits.Suspended: 0\n PrepaidUnits.Warning: 2\n"
+                + "  ServicePlan: c1ec4a95-1f05-45b3-a911-aa3fa01094f5 INTUNE_A\n", listing);
+            Assert.StartsWith(listing, Run(Secret));
         }
 
         [Fact]
