@@ -90,7 +90,7 @@ namespace O365LicMgmt
                     mtp.ShowProcessingUpdates = true;
                     string userUpn = recs[0];
                     string sku = recs[1].ToLower();
-                    string[] servicePlansToEnable = recs[2].ToLower().Split(',');
+                    string[] servicePlansToEnable = recs[2].ToLower().Split(',', StringSplitOptions.RemoveEmptyEntries);
                     UpdateUserLicense(userUpn, sku, servicePlansToEnable);
                     return;
                 }

@@ -144,7 +144,7 @@ namespace O365LicMgmt.Tests
         public void SkuIsAssignedWithOnlyTheListedPlansOnThenPrinted()
         {
             Assert.Contains("Total errors: 0", Run(Secret, "lee@contoso.onmicrosoft.com;ENTERPRISEPACK;exchange_s_enterprise,mcostandard",
-                "adele@contoso.onmicrosoft.com;ENTERPRISEPACK;exchange_s_enterprise,officesubscription"));
+                "adele@contoso.onmicrosoft.com;ENTERPRISEPACK;exchange_s_enterprise,officesubscription", "alex@contoso.onmicrosoft.com;EMS;"));
 
             Assert.Contains("User: lee@contoso.onmicrosoft.com\n AssignedLicense: 6fd2c87f-b296-42f0-b197-1e91e994b900 ENTERPRISEPACK\n"
                 + " AssignedPlan: efb87545-963c-4e0d-99df-69c6916d9eb0 exchange\n AssignedPlan: 0feaeb32-d00e-4d66-bd5a-43b5b83db82c MicrosoftCommunicationsOnline\n\n",
@@ -154,6 +154,10 @@ namespace O365LicMgmt.Tests
             string adele = Run(Secret, "adele@contoso.onmicrosoft.com");
             Assert.Contains(" AssignedPlan: 43de0ff5-c92c-492b-9116-175376d08c38 MicrosoftOffice\n AssignedPlan: 0feaeb32-d00e-4d66-bd5a-43b5b83db82c MicrosoftCommunicationsOnline\n", adele);
             Assert.DoesNotContain("SharePoint", adele);
+
+            // an empty plan field leaves every plan on
+            Assert.Contains(" AssignedPlan: c1ec4a95-1f05-45b3-a911-aa3fa01094f5 SCO\n AssignedPlan: 41781fb2-bc02-4b7c-bd55-b576c07bb09d AADPremiumService\n",
+                Run(Secret, "alex@contoso.onmicrosoft.com"));
         }
     }
 }
