@@ -83,9 +83,8 @@ namespace ProcessFile
                             // show progress
                             if (ShowProcessingUpdates) Console.Write("-");
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            var msg = e.Message;
                             errorLines.Add(localLine);
                         }
                         finally
